@@ -131,9 +131,9 @@ namespace CalvaLin
             if (targetFileOrFolder != null)
             {
                 string req = @"select count(name) from {0} where lower(drive)=@drive and ((lower(name) §§ @name) OR ((lower(name) §§ @name2) AND (lower(extension) = @ext))) and fullpath=@fullpath";
-                // The root name, e.g. "C:\" lowered to "c:\", must equal the first three
-                // characters that the merge stores in Drive.
-                string codeCourantLecteur = targetFileOrFolder.Directory.Root.Name.ToLowerInvariant();
+                // The first three characters of the full path, e.g. "c:\", the same cut that the
+                // merge stores in Drive.
+                string codeCourantLecteur = targetFileOrFolder.FullName.Substring(0, 3).ToLowerInvariant();
                 string codeCourantChemin = string.Empty;
                 string name = string.Empty;
                 string name2 = string.Empty;
@@ -243,7 +243,7 @@ namespace CalvaLin
                 if (targetFileOrFolder != null)
                 {
                     string req = @"select ModificationDateTime, Size from {0} where lower(drive)=@drive and ((lower(name) §§ @name) OR ((lower(name) §§ @name2) AND (lower(extension) = @ext))) and fullpath=@fullpath";
-                    string codeCourantLecteur = targetFileOrFolder.Directory.Root.Name.ToLowerInvariant();
+                    string codeCourantLecteur = targetFileOrFolder.FullName.Substring(0, 3).ToLowerInvariant();
                     string codeCourantChemin = string.Empty;
                     string name = string.Empty;
                     string name2 = string.Empty;

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using CalvaLin;
+using Xunit;
+
+/// <summary>
+/// The index is a singleton: these tests share it, so they stay in this one class (run one at a
+/// time), and each gives it its own catalogs and index folder.
+/// </summary>
+public class CalvaLinTests
+{
+    private readonly DataShellManagement index = DataShellManagement.GetInstance;
+    private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calva" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public CalvaLinTests()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "cat"));
+        Directory.CreateDirectory(Path.Combine(dir, "data"));
+        Execute("local.db", "create table FileSystemObjectSet(FullPath text, Name text, Extension text, LastBackupedVersion_Id integer);" +
+            "create table BackupedVersionSet(Id integer, ModificationDateTime datetime, Size integer);");
+        Execute("cdp.db", "create table FileSystemObjects(path text, name text, extension text, lastVersion_id integer);" +
+            "create table versions(id integer, versionDate datetime, size integer);");
+    }
+
+    private Dictionary<string, string> Settings() => new Dictionary<string, string>
+    {
+        { "LocalDBPath", Path.Combine(dir, "cat") }, { "LocalDBName", "local.db" },
+        { "LocalCDPDBPath", Path.Combine(dir, "cat") }, { "LocalCDPName", "cdp.db" },
+        { "ShellDBPath", Path.Combine(dir, "index") }, { "CloudURI", "api.vault.example" },
+    };
+
+    private void Execute(string catalog, string sql, params object[] values)
+    {
+        using (var connection = new SQLiteConnection("data source=" + Path.Combine(dir, "cat", catalog)))
+        using (SQLiteCommand command = connection.CreateCommand())
+        {
+            connection.Open();
+            command.CommandText = sql;
+            foreach (object value in values)
+            {
+                command.Parameters.Add(new SQLiteParameter { Value = value });
+            }
+            command.ExecuteNonQuery();
+        }
+    }
+
+    private void AddLocal(string fullPath, string name, int versionId, string date, long size)
+    {
+        Execute("local.db", "insert into FileSystemObjectSet values(?,?,?,?)", fullPath, name, Path.GetExtension(name).TrimStart('.'), versionId);
+        Execute("local.db", "insert into BackupedVersionSet values(?,?,?)", versionId, date, size);
+    }
+
+    private FileInfo NewFile(string name)
+    {
+        string path = Path.Combine(dir, "data", name);
+        File.WriteAllText(path, name);
+        return new FileInfo(path);
+    }
+
+    private static string UtcSeconds(FileInfo file) => file.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+
+    private void Rebuild()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "index"));
+        index.InitConfiguration(Settings());
+        index.UpdateDatabase(true);
+    }
+
+    [Fact]
+    public void BackedUpFileIsFoundUpToDateUntilItChanges()
+    {
+        FileInfo file = NewFile("a.txt");
+        AddLocal(file.FullName, file.Name, 1, UtcSeconds(file), file.Length);
+        Rebuild();
+
+        Assert.True(index.FileOrFolderExists(file, out bool? upToDate));
+        Assert.True(upToDate);
+        Assert.True(index.FileOrFolderExists(file));
+
+        File.AppendAllText(file.FullName, " changed");
+        file.Refresh();
+        Assert.True(index.FileOrFolderExists(file, out upToDate));
+        Assert.False(upToDate);
+
+        FileInfo unknown = NewFile("c.txt");
+        Assert.False(index.FileOrFolderExists(unknown, out upToDate));
+        Assert.Null(upToDate);
+        Assert.False(index.FileOrFolderExists(unknown));
+    }
+
+    [Fact]
+    public void ItemWithoutVersionIsNotUpToDateAndFolderRowIsUpToDate()
+    {
+        FileInfo file = NewFile("v0.txt");
+        var folder = new FileInfo(Directory.CreateDirectory(Path.Combine(dir, "data", "sub")).FullName);
+        AddLocal(file.FullName, file.Name, 0, null, 0);
+        AddLocal(folder.FullName, folder.Name, 7, "2001-01-01 00:00:00", 0);
+        Rebuild();
+
+        Assert.True(index.FileOrFolderExists(file, out bool? upToDate));
+        Assert.False(upToDate);
+        Assert.True(index.FileOrFolderExists(folder, out upToDate));
+        Assert.True(upToDate);
+    }
+
+    [Fact]
+    public void CdpRowReplacesLocalRowOfTheSameItem()
+    {
+        AddLocal(@"C:\Docs\Report.pdf", "Report.pdf", 1, "2020-01-01 10:00:00", 100);
+        Execute("cdp.db", "insert into FileSystemObjects values('C:/Docs/Report.pdf','Report.pdf','pdf',3)");
+        Execute("cdp.db", "insert into versions values(3,'2021-02-02 10:00:00',200)");
+        Rebuild();
+
+        using (var connection = new SQLiteConnection("data source=" + Path.Combine(dir, "index", "DBRShell2.db")))
+        using (SQLiteCommand command = connection.CreateCommand())
+        {
+            connection.Open();
+            command.CommandText = "select count(*), max(Size) from filesystemobject where Name='report.pdf'";
+            using (SQLiteDataReader row = command.ExecuteReader())
+            {
+                Assert.True(row.Read());
+                Assert.Equal(1L, row.GetInt64(0));
+                Assert.Equal(200L, row.GetInt64(1));
+            }
+        }
+    }
+
+    [Fact]
+    public void ConfigurationNeedsUpdateOnlyForAnExistingChangedCatalog()
+    {
+        Rebuild();
+        Dictionary<string, string> changed = Settings();
+        changed["LocalDBName"] = "other.db";
+        Assert.False(index.ConfigurationNeedToBeUpdate(changed));
+
+        File.Copy(Path.Combine(dir, "cat", "local.db"), Path.Combine(dir, "cat", "other.db"));
+        Assert.True(index.ConfigurationNeedToBeUpdate(changed));
+        index.InitConfiguration(changed);
+        Dictionary<string, string> same = Settings();
+        same["LocalDBName"] = "other.db";
+        Assert.False(index.ConfigurationNeedToBeUpdate(same));
+    }
+
+    [Fact]
+    public void RewritingAWatchedCatalogRebuildsTheIndex()
+    {
+        FileInfo file = NewFile("w.txt");
+        Rebuild();
+        Assert.True(index.SetNotificationUpdate());
+        try
+        {
+            Assert.False(index.FileOrFolderExists(file));
+            AddLocal(file.FullName, file.Name, 1, UtcSeconds(file), file.Length);
+
+            // The rebuild starts 10 seconds after the last change of the catalog.
+            DateTime until = DateTime.Now.AddSeconds(40);
+            while (!index.FileOrFolderExists(file) && DateTime.Now < until)
+            {
+                Thread.Sleep(500);
+            }
+            Assert.True(index.FileOrFolderExists(file, out bool? upToDate));
+            Assert.True(upToDate);
+        }
+        finally
+        {
+            index.ClearWatcherList();
+        }
+    }
+}
