@@ -108,7 +108,7 @@ namespace  QualaRix
                 }
 
             }
-            catch (Exception er)
+            catch (Exception er) when (!(er is System.Threading.ThreadAbortException))
             {
                 HttpContext.Current.Response.ContentType = "text/html";
                 HttpContext.Current.Response.Write("afPageCount=-4;isJPEGTIFF=0;");
