@@ -149,7 +149,7 @@ namespace ceTe.DynamicPDF.Rasterizer
             using (Bitmap bitmap = DrawToBitmap(BitmapColorFormat.Rgb, size, false))
             using (var png = new MemoryStream())
             {
-                bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                bitmap.Save(png, ImageFormat.Png);
                 return png.ToArray();
             }
         }
