@@ -30,7 +30,7 @@ public class CalvaLinTests
     {
         { "LocalDBPath", Path.Combine(dir, "cat") }, { "LocalDBName", "local.db" },
         { "LocalCDPDBPath", Path.Combine(dir, "cat") }, { "LocalCDPName", "cdp.db" },
-        { "ShellDBPath", Path.Combine(dir, "index") }, { "CloudURI", "api.vault.example" },
+        { "ShellDBPath", Path.Combine(dir, "index") },
     };
 
     private void Execute(string catalog, string sql, params object[] values)
@@ -63,10 +63,12 @@ public class CalvaLinTests
 
     private static string UtcSeconds(FileInfo file) => file.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-    private void Rebuild()
+    private static long UnixSeconds(FileInfo file) => new DateTimeOffset(file.LastWriteTimeUtc).ToUnixTimeSeconds();
+
+    private void Rebuild(Dictionary<string, string> settings = null)
     {
         Directory.CreateDirectory(Path.Combine(dir, "index"));
-        index.InitConfiguration(Settings());
+        index.InitConfiguration(settings ?? Settings());
         index.UpdateDatabase(true);
     }
 
@@ -90,6 +92,44 @@ public class CalvaLinTests
         Assert.False(index.FileOrFolderExists(unknown, out upToDate));
         Assert.Null(upToDate);
         Assert.False(index.FileOrFolderExists(unknown));
+    }
+
+    [Fact]
+    public void ItemInNoCatalogIsAskedOfTheOnlineBackupSet()
+    {
+        FileInfo same = NewFile("online-é.txt"), resized = NewFile("resized.txt"), unlisted = NewFile("unlisted.txt");
+        string backupSet = Path.Combine(dir, "backupset.txt");
+        File.WriteAllLines(backupSet, new[]
+        {
+            same.FullName + "|" + same.Length + "|" + UnixSeconds(same),
+            resized.FullName + "|" + (resized.Length + 1) + "|" + UnixSeconds(resized),
+        });
+        Dictionary<string, string> settings = Settings();
+        settings["CloudURI"] = backupSet;
+        Rebuild(settings);
+
+        Assert.True(index.FileOrFolderExists(same, out bool? upToDate));
+        Assert.True(upToDate);
+        Assert.True(index.FileOrFolderExists(resized, out upToDate));
+        Assert.False(upToDate);
+        Assert.False(index.FileOrFolderExists(unlisted, out upToDate));
+        Assert.Null(upToDate);
+    }
+
+    [Fact]
+    public void DefaultIndexIsInTheCommonDataFolderAndCleanDbRemovesIt()
+    {
+        // The folder is the installer's; CI runs as root, and under Mono this is /usr/share.
+        string folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "garrolia")).FullName;
+        Dictionary<string, string> settings = Settings();
+        settings.Remove("ShellDBPath");
+        index.InitConfiguration(settings);
+        index.UpdateDatabase(true);
+
+        string file = Path.Combine(folder, "DBRShell2.db");
+        Assert.True(File.Exists(file));
+        DataShellManagement.CleanDb();
+        Assert.False(File.Exists(file));
     }
 
     [Fact]
@@ -132,6 +172,7 @@ public class CalvaLinTests
     [Fact]
     public void ConfigurationNeedsUpdateOnlyForAnExistingChangedCatalog()
     {
+        // The settings have no CloudURI: the default server used is stored, so it is no change.
         Rebuild();
         Dictionary<string, string> changed = Settings();
         changed["LocalDBName"] = "other.db";

@@ -36,6 +36,11 @@ namespace CalvaLinExample
                 { "LocalCDPName", Path.GetFileName(args[1]) },
                 { "ShellDBPath", Path.GetFullPath(args[2]) },
             };
+            string cloudURI = Environment.GetEnvironmentVariable("CloudURI");
+            if (!String.IsNullOrEmpty(cloudURI))
+            {
+                settings["CloudURI"] = cloudURI;
+            }
 
             DataShellManagement index = DataShellManagement.GetInstance;
             index.SetLogger(new ConsoleLogger());

@@ -97,7 +97,7 @@ namespace CalvaLin
         {
             try
             {
-                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "garrolia\\" + ShellDataBase);
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "garrolia", ShellDataBase);
                 if (File.Exists(path))
                 {
                     // The file is renamed before it is deleted. If the delete fails, the index
@@ -436,9 +436,10 @@ namespace CalvaLin
             string dbPath = string.Empty;
             if (!this.configuration.TryGetValue("ShellDBPath", out dbPath))
             {
-                // The default index folder ends with a separator, so the Path.Combine in
-                // GetFullPath yields "...\garrolia\DBRShell2.db", the same file CleanDb removes.
-                string shellDBPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"garrolia\");
+                // The default index folder is "<CommonApplicationData>/garrolia", so the
+                // Path.Combine in GetFullPath yields ".../garrolia/DBRShell2.db", the same file
+                // CleanDb removes.
+                string shellDBPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "garrolia");
 
                 this.configuration["ShellDBPath"] = shellDBPath;
                 WriteLog("ShellDBPath" + shellDBPath, LogLevel.Info);

@@ -15,7 +15,8 @@ namespace CalvaLin
 
         /// <summary>
         /// Closes the channel held, if any, then opens one to CloudURI (or the default server) as
-        /// MachineID / RememberID. The channel is kept only when the status has USER_OK.
+        /// MachineID / RememberID, and stores the URL used as the configuration's CloudURI. The
+        /// channel is kept only when the status has USER_OK.
         /// </summary>
         public void OpenConnection(Dictionary<string, string> configuration)
         {
@@ -33,6 +34,8 @@ namespace CalvaLin
                 {
                     serverURL = "api.vault.example";
                 }
+
+                configuration["CloudURI"] = serverURL;
 
                 UserStatusEnum status = UserStatusEnum.USER_UNKNOWN_STATUS;
                 this.channel = Environment.Is64BitOperatingSystem
