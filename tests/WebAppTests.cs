@@ -169,8 +169,8 @@ public class WebAppTests : IClassFixture<WebAppHost>
         int Lines() => File.Exists(host.AuditFile) ? File.ReadAllLines(host.AuditFile).Length : 0;
         int before = Lines();
         GetText("PC=Y&FN=" + Uri.EscapeDataString(pdf));
-        string[] added = File.ReadAllLines(host.AuditFile).Skip(before).ToArray();
-        Assert.Contains(added, line => line.Contains(",VIEW,") && line.Contains(pdf));
+        string added = Assert.Single(File.ReadAllLines(host.AuditFile).Skip(before));
+        Assert.Contains(",VIEW,OK," + pdf + ",", added);
 
         before = Lines();
         host.Get("PN=1&WI=50&FN=" + Uri.EscapeDataString(pdf));

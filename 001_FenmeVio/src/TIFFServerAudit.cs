@@ -65,7 +65,6 @@ namespace FenmeVio
                 if (m_file != null)
                 {
                     m_file.WriteLine(System.DateTime.Now + "," + action + "," + result + "," + filename + "," + AUTH_USER + "," + host + "," + HttpContext.Current.Request.Url);
-                    m_file.WriteLine("custum test tifff 4.0 !!!!!!!!!!!!!!!!!!!!!!!!!!!");
                     m_file.Flush();
                     m_file.Close();
                 }
