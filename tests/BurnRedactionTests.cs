@@ -73,9 +73,12 @@ public class BurnRedactionTests
         }
     }
 
+    private string Scan => Path.Combine(dir, "scan.tif");
+
+    /// <summary>Runs the program on a new scan.tif and returns the archived copy.</summary>
     private string Burn(string annotations, params (int w, int h)[] sizes)
     {
-        string tiff = Path.Combine(dir, "scan.tif"), ann = Path.Combine(dir, "scan.xml"), archive = Directory.CreateDirectory(Path.Combine(dir, "archive")).FullName;
+        string tiff = Scan, ann = Path.Combine(dir, "scan.xml"), archive = Directory.CreateDirectory(Path.Combine(dir, "archive")).FullName;
         WriteTiff(tiff, sizes);
         File.WriteAllText(ann, "<ts_annot>" + annotations + "</ts_annot>");
         Assert.Equal(0, Run(tiff, ann, archive).code);
@@ -90,19 +93,18 @@ public class BurnRedactionTests
     }
 
     [Fact]
-    public void BurnsRedactionIntoArchivedCopyKeepingEveryPage()
+    public void ArchivesTheImageUnchangedAndBurnsRedactionIntoItKeepingEveryPage()
     {
         string archived = Burn("<redaction page=\"2\" left=\"10\" top=\"5\" width=\"20\" height=\"8\"/>", (40, 30), (60, 50));
-        string original = Path.Combine(dir, "scan.tif");
-        byte[] before = File.ReadAllBytes(original);
 
         Assert.Matches(new Regex(@"^\d+scan\.tif$"), Path.GetFileName(archived));
-        var pages = ReadTiff(archived);
+        var pages = ReadTiff(Scan);
         Assert.Equal(new[] { (40, 30), (60, 50) }, pages.Select(p => (p.w, p.h)));
         AssertBlackOnlyInside(pages[0], 0, 0, 0, 0);
         AssertBlackOnlyInside(pages[1], 10, 5, 30, 13);
-        Assert.Equal(before, File.ReadAllBytes(original));
-        AssertBlackOnlyInside(ReadTiff(original)[1], 0, 0, 0, 0);
+        var kept = ReadTiff(archived);
+        Assert.Equal(new[] { (40, 30), (60, 50) }, kept.Select(p => (p.w, p.h)));
+        AssertBlackOnlyInside(kept[1], 0, 0, 0, 0);
     }
 
     [Fact]
@@ -116,8 +118,8 @@ public class BurnRedactionTests
     [Fact]
     public void BurnsOnlyRedactionElementsClippedToThePage()
     {
-        string archived = Burn("<highlight page=\"1\" left=\"0\" top=\"0\" width=\"10\" height=\"10\"/>" +
+        Burn("<highlight page=\"1\" left=\"0\" top=\"0\" width=\"10\" height=\"10\"/>" +
             "<redaction page=\"1\" left=\"30\" top=\"20\" width=\"100\" height=\"100\"/>", (40, 30));
-        AssertBlackOnlyInside(ReadTiff(archived)[0], 30, 20, 40, 30);
+        AssertBlackOnlyInside(ReadTiff(Scan)[0], 30, 20, 40, 30);
     }
 }

@@ -27,8 +27,8 @@ namespace burnredaction
             System.IO.File.Copy(tiff_file, archive_file, true);
 
             AquaforestRedact.AquaforestRedact ar = new AquaforestRedact.AquaforestRedact();
-            // Reads the original tiff_file and writes burned output over the archived copy.
-            ar.redactTIFFFile(tiff_file, ann_file, archive_file);
+            // Reads the archived copy and writes burned output over tiff_file.
+            ar.redactTIFFFile(archive_file, ann_file, tiff_file);
         }
 
     }
