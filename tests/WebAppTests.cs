@@ -12,7 +12,8 @@ using Xunit;
 
 /// <summary>
 /// Starts the web app the README's way (site/start.sh: nginx and fastcgi-mono-server4) on free
-/// loopback ports, from its own copy of the site whose web.config turns the audit log on.
+/// loopback ports, from its own copy of the site whose web.config turns the audit log on and
+/// whose documents folder is Dir.
 /// </summary>
 public class WebAppHost : IDisposable
 {
@@ -30,7 +31,8 @@ public class WebAppHost : IDisposable
             File.Copy(file, copy);
         }
         string config = Path.Combine(Dir, "site", "web.config");
-        File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"ts_audit_file\" value=\"\"", "key=\"ts_audit_file\" value=\"" + AuditFile + "\""));
+        File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"ts_audit_file\" value=\"\"", "key=\"ts_audit_file\" value=\"" + AuditFile + "\"")
+            .Replace("key=\"ts_doc_folder\" value=\"/srv/tiffserver\"", "key=\"ts_doc_folder\" value=\"" + Dir + "\""));
 
         int port = FreePort(), fastcgiPort = FreePort();
         Url = "http://127.0.0.1:" + port + "/TIFFServer.axd?";
@@ -175,6 +177,19 @@ public class WebAppTests : IClassFixture<WebAppHost>
         before = Lines();
         host.Get("PN=1&WI=50&FN=" + Uri.EscapeDataString(pdf));
         Assert.Equal(before, Lines());
+    }
+
+    [Fact]
+    public void OnlyFilesInTheDocumentsFolderAreRead()
+    {
+        Assert.Equal("afPageCount=2;isJPEGTIFF=0;", GetText("PC=Y&FN=two.pdf"));
+        string outside = Path.Combine(Path.GetTempPath(), "outside" + Guid.NewGuid().ToString("N") + ".pdf");
+        File.Copy(pdf, outside);
+        foreach (string fn in new[] { outside, Path.Combine(host.Dir, "..", Path.GetFileName(outside)) })
+        {
+            Assert.Equal("afPageCount=-4;isJPEGTIFF=0;", GetText("PC=Y&FN=" + Uri.EscapeDataString(fn)));
+            Assert.StartsWith("STEP ", GetText("PN=1&WI=100&FN=" + Uri.EscapeDataString(fn)));
+        }
     }
 
     [Fact]

@@ -19,6 +19,7 @@ namespace QualaRix
         {
             context.Session["ts_audit_file"] = WebConfigurationManager.AppSettings["ts_audit_file"] ?? "";
             context.Session["ts_net_backend"] = WebConfigurationManager.AppSettings["ts_net_backend"] ?? "";
+            context.Session["ts_doc_folder"] = WebConfigurationManager.AppSettings["ts_doc_folder"] ?? "";
             FenmeVio.TIFFServerAudit.logAction("VIEW");
             if (context.Request["PC"] == "Y")
             {

@@ -17,7 +17,20 @@ namespace  QualaRix
 {
     public class TIFFServerRender
     {
-
+        /// <summary>
+        /// The full path of the local file that FN names, a full path or one relative to the
+        /// ts_doc_folder setting's folder. A file outside that folder is refused.
+        /// </summary>
+        private static string documentPath(string fn)
+        {
+            string folder = Path.GetFullPath(HttpContext.Current.Session["ts_doc_folder"].ToString()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(folder, fn));
+            if (!path.StartsWith(folder, StringComparison.Ordinal))
+            {
+                throw new UnauthorizedAccessException("The file is outside the documents folder.");
+            }
+            return path;
+        }
 
         public static void renderPCFromFile(String doc)
         {
@@ -44,11 +57,13 @@ namespace  QualaRix
 
                         // Get the page count of the PDF document
                         pageCount = pdfDocument.Pages.Count;
+                        pdfDocument.Dispose();
 
                         response.Close();
                     }
                     catch (Exception er)
                     {
+                        response.Close();
                         HttpContext.Current.Response.ContentType = "text/html";
                         HttpContext.Current.Response.Write("afPageCount=-4;isJPEGTIFF=0;");
                         HttpContext.Current.Response.End();
@@ -65,10 +80,11 @@ namespace  QualaRix
                     try
                     {
                         // Create a new input PDF document
-                        ceTe.DynamicPDF.Rasterizer.InputPdf pdfDocument = new ceTe.DynamicPDF.Rasterizer.InputPdf(doc);
+                        ceTe.DynamicPDF.Rasterizer.InputPdf pdfDocument = new ceTe.DynamicPDF.Rasterizer.InputPdf(documentPath(doc));
 
                         // Get the page count of the PDF document
                         pageCount = pdfDocument.Pages.Count;
+                        pdfDocument.Dispose();
                     }
                     catch (Exception er)
                     {
@@ -87,8 +103,9 @@ namespace  QualaRix
                     pageCount = 0;
                     try
                     {
-                        ceTe.DynamicPDF.Rasterizer.InputPdf pdfDocument = new ceTe.DynamicPDF.Rasterizer.InputPdf(doc);
+                        ceTe.DynamicPDF.Rasterizer.InputPdf pdfDocument = new ceTe.DynamicPDF.Rasterizer.InputPdf(documentPath(doc));
                         pageCount = pdfDocument.Pages.Count;
+                        pdfDocument.Dispose();
 
                     }
                     catch (Exception er)
@@ -130,6 +147,8 @@ namespace  QualaRix
             int ro = 0;
 
             int step = 0;
+            ceTe.DynamicPDF.Rasterizer.InputPdf inputPdf = null;
+            ceTe.DynamicPDF.Rasterizer.PdfRasterizer pdfRasterizer = null;
 
             try
             {
@@ -173,15 +192,15 @@ namespace  QualaRix
 
                 if (path == null || !File.Exists(path))
                 {
-                    path = fn;
+                    path = documentPath(fn);
                 }
                 step = 2;
                 // Create the input PDF document 
-                ceTe.DynamicPDF.Rasterizer.InputPdf inputPdf = new ceTe.DynamicPDF.Rasterizer.InputPdf(path);
+                inputPdf = new ceTe.DynamicPDF.Rasterizer.InputPdf(path);
                 step = 3;
 
                 // Create the rasterizer
-                ceTe.DynamicPDF.Rasterizer.PdfRasterizer pdfRasterizer = new ceTe.DynamicPDF.Rasterizer.PdfRasterizer(inputPdf);
+                pdfRasterizer = new ceTe.DynamicPDF.Rasterizer.PdfRasterizer(inputPdf);
                 ceTe.DynamicPDF.Rasterizer.PdfRasterizer.AddLicense("YOUR-DYNAMICPDF-LICENSE-KEY");
                 step = 1;// Check if we just need the page count
                 if (pc == "Y")
@@ -250,9 +269,11 @@ namespace  QualaRix
                     else
                     {
 
-                        Bitmap b = new Bitmap(pdfRasterizer.Pages[pageNumber].DrawToBitmap(
+                        Bitmap drawn = pdfRasterizer.Pages[pageNumber].DrawToBitmap(
                         ceTe.DynamicPDF.Rasterizer.BitmapColorFormat.Rgb,
-                        maxImageSize, false));
+                        maxImageSize, false);
+                        Bitmap b = new Bitmap(drawn);
+                        drawn.Dispose();
 
                         if (ro == 90)
                         {
@@ -272,6 +293,7 @@ namespace  QualaRix
 
 
                         b.Save(HttpContext.Current.Response.OutputStream, ImageFormat.Jpeg);
+                        b.Dispose();
                     }
 
                 }
@@ -282,6 +304,8 @@ namespace  QualaRix
             }
             catch (Exception er)
             {
+                pdfRasterizer?.Dispose();
+                inputPdf?.Dispose();
                 HttpContext.Current.Response.Write("STEP "+step+"<BR>"+er.Message + "<BR>" + er.StackTrace);
                 System.Web.HttpContext.Current.Response.End();
 
