@@ -205,6 +205,30 @@ public class CalvaLinTests
             }
             Assert.True(index.FileOrFolderExists(file, out bool? upToDate));
             Assert.True(upToDate);
+
+            // A rebuild that fails (its index folder is gone) does not stop later ones, and a
+            // change of the CDP catalog, in the local catalog's folder, starts one too.
+            string folder = Path.Combine(dir, "index");
+            Directory.Move(folder, folder + ".away");
+            AddLocal(@"C:\Docs\Old.pdf", "Old.pdf", 2, "2020-01-01 10:00:00", 100);
+            Thread.Sleep(20000);
+            Directory.Move(folder + ".away", folder);
+            Execute("cdp.db", "insert into FileSystemObjects values('C:/Docs/Report.pdf','Report.pdf','pdf',3)");
+            Execute("cdp.db", "insert into versions values(3,'2021-02-02 10:00:00',200)");
+            long Rows()
+            {
+                using (var connection = new SQLiteConnection("data source=" + Path.Combine(folder, "DBRShell2.db")))
+                using (SQLiteCommand command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = "select count(*) from filesystemobject where Name='report.pdf'";
+                    return (long)command.ExecuteScalar();
+                }
+            }
+            for (until = DateTime.Now.AddSeconds(40); Rows() == 0 && DateTime.Now < until; Thread.Sleep(500))
+            {
+            }
+            Assert.Equal(1L, Rows());
         }
         finally
         {

@@ -26,6 +26,7 @@ namespace CalvaLin
         private const string TmpTable = "filesystemobject_tmp";
         private const string ShellDataBase = "DBRShell2.db";
         private static readonly object SyncUpdate = new object();
+        private static readonly object SyncThread = new object();
         /// <summary>
         /// Built eagerly when the type is first used. The private constructor makes GetInstance the
         /// only way to reach it.
@@ -101,7 +102,9 @@ namespace CalvaLin
                 if (File.Exists(path))
                 {
                     // The file is renamed before it is deleted. If the delete fails, the index
-                    // path is already free and only the ".old" file is left behind.
+                    // path is already free and only the ".old" file is left behind; the next
+                    // clean removes it first.
+                    File.Delete(path + ".old");
                     File.Move(path, path + ".old");
                     File.Delete(path + ".old");
                 }
@@ -746,8 +749,8 @@ namespace CalvaLin
                 }
 
                 // The second catalog is watched only if the first produced at least one watcher.
-                // It is skipped when a watcher already covers its folder, comparing paths with
-                // exact case.
+                // When a watcher already covers its folder (paths compared with exact case), only
+                // its name is added to the check list.
                 if (this.configuration.TryGetValue("LocalCDPDBPath", out pathToWatch) && this.watcherList.Count > 0)
                 {
                     if (!this.watcherList.Any(x => x.Path == pathToWatch))
@@ -767,6 +770,11 @@ namespace CalvaLin
                             this.CreateWatcher(pathToWatch, out fsw, "*.db-wal");
                             this.watcherList.Add(fsw);
                         }
+                    }
+                    else if (this.configuration.TryGetValue("LocalCDPName", out tmp))
+                    {
+                        this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(tmp.ToLower()));
+                        WriteLog("patternFileCheck added " + tmp.ToLower(), LogLevel.Info);
                     }
                 }
 
@@ -1651,39 +1659,45 @@ namespace CalvaLin
         /// </summary>
         private void StopDiffUpdate()
         {
-            if (this.threadDiffUpdate != null)
+            lock (SyncThread)
             {
-                try
+                if (this.threadDiffUpdate != null)
                 {
-                    Trace.WriteLine("Thread Interrupt");
-                    this.threadDiffUpdate.Interrupt();
-                    this.threadDiffUpdate = null;
-                }
-                catch
-                {
+                    try
+                    {
+                        Trace.WriteLine("Thread Interrupt");
+                        this.threadDiffUpdate.Interrupt();
+                        this.threadDiffUpdate = null;
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }
 
         /// <summary>
-        /// At most one pending rebuild thread. It runs in the background, so it does not keep the
-        /// process alive.
+        /// At most one pending rebuild thread, also when watchers call at once. It runs in the
+        /// background, so it does not keep the process alive.
         /// </summary>
         private void StartDiffUpdate(bool forceUpdate)
         {
-            try
+            lock (SyncThread)
             {
-                if (this.threadDiffUpdate == null)
+                try
                 {
-                    this.threadDiffUpdate = new Thread(() => this.LaunchUpdate(forceUpdate));
-                    this.threadDiffUpdate.Name = "Launch Diff Thread";
-                    this.threadDiffUpdate.IsBackground = true;
-                    this.threadDiffUpdate.Start();
+                    if (this.threadDiffUpdate == null)
+                    {
+                        this.threadDiffUpdate = new Thread(() => this.LaunchUpdate(forceUpdate));
+                        this.threadDiffUpdate.Name = "Launch Diff Thread";
+                        this.threadDiffUpdate.IsBackground = true;
+                        this.threadDiffUpdate.Start();
+                    }
                 }
-            }
-            catch
-            {
-                this.threadDiffUpdate = null;
+                catch
+                {
+                    this.threadDiffUpdate = null;
+                }
             }
         }
 
@@ -1702,13 +1716,18 @@ namespace CalvaLin
                     {
                         WriteLog("Launch Update", LogLevel.Info);
                         this.updateDatabaseIsAlreadyLaunch = true;
-                        this.UpdateDatabase(forceUpdate);
-                        Trace.WriteLine("Reset Thread Diff");
-                        // Cleared after the update so the next watcher event can start a new
-                        // thread. If UpdateDatabase throws, the catch skips this reset and the
-                        // flag below.
-                        this.threadDiffUpdate = null;
-                        this.updateDatabaseIsAlreadyLaunch = false;
+                        try
+                        {
+                            this.UpdateDatabase(forceUpdate);
+                        }
+                        finally
+                        {
+                            Trace.WriteLine("Reset Thread Diff");
+                            // Cleared after the update, even a failed one, so the next watcher
+                            // event can start a new thread.
+                            this.threadDiffUpdate = null;
+                            this.updateDatabaseIsAlreadyLaunch = false;
+                        }
                     }
                     else
                     {
