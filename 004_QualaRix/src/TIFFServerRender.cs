@@ -304,8 +304,14 @@ namespace  QualaRix
             }
             catch (Exception er)
             {
-                pdfRasterizer?.Dispose();
-                inputPdf?.Dispose();
+                if (pdfRasterizer != null)
+                {
+                    pdfRasterizer.Dispose();
+                }
+                if (inputPdf != null)
+                {
+                    inputPdf.Dispose();
+                }
                 HttpContext.Current.Response.Write("STEP "+step+"<BR>"+er.Message + "<BR>" + er.StackTrace);
                 System.Web.HttpContext.Current.Response.End();
 
