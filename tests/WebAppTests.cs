@@ -23,7 +23,7 @@ public class WebAppHost : IDisposable
 
     public WebAppHost()
     {
-        string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "004_QualaRix", "site");
+        string site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "QualaRix", "site");
         foreach (string file in Directory.GetFiles(site, "*", SearchOption.AllDirectories))
         {
             string copy = Path.Combine(Dir, "site", file.Substring(site.Length + 1));
