@@ -216,8 +216,7 @@ namespace  QualaRix
                     ceTe.DynamicPDF.Rasterizer.PngImageFormat imageFormat =
                         new ceTe.DynamicPDF.Rasterizer.PngImageFormat(ceTe.DynamicPDF.Rasterizer.PngColorFormat.Rgb);
 
-                    ceTe.DynamicPDF.Rasterizer.BmpColorFormat bf = ceTe.DynamicPDF.Rasterizer.BmpColorFormat.Rgb;
-                    ceTe.DynamicPDF.Rasterizer.BmpImageFormat imageFormatComp = new ceTe.DynamicPDF.Rasterizer.BmpImageFormat(bf);
+                    ceTe.DynamicPDF.Rasterizer.BmpImageFormat imageFormatComp = new ceTe.DynamicPDF.Rasterizer.BmpImageFormat(ceTe.DynamicPDF.Rasterizer.BmpColorFormat.Rgb);
 
                     int imageWidth = 0;
                     try
@@ -245,10 +244,10 @@ namespace  QualaRix
                     }
 
 
-                    double aspectDiff = inputPdf.Pages[pageNumber].Width / inputPdf.Pages[pageNumber].Height;
+                    double aspectPage = inputPdf.Pages[pageNumber].Width / inputPdf.Pages[pageNumber].Height;
                     double aspectActual = (double)imageWidth / imageHeight;
 
-                    if (aspectActual < aspectDiff)
+                    if (aspectActual < aspectPage)
                     {
                         imageHeight = (int)(inputPdf.Pages[pageNumber].Height * (imageWidth * 1000 / inputPdf.Pages[pageNumber].Width)) / 1000;
                     }
@@ -258,8 +257,8 @@ namespace  QualaRix
                     }
 
                     step = 6;
-                    ceTe.DynamicPDF.Rasterizer.FixedImageSize fixedImageSize = new ceTe.DynamicPDF.Rasterizer.FixedImageSize((float)imageWidth, (float)imageHeight);
-                    ceTe.DynamicPDF.Rasterizer.MaxImageSize maxImageSize = new ceTe.DynamicPDF.Rasterizer.MaxImageSize((float)imageWidth, (float)imageHeight);
+                    ceTe.DynamicPDF.Rasterizer.FixedImageSize fixedImageSize = new ceTe.DynamicPDF.Rasterizer.FixedImageSize(imageWidth, imageHeight);
+                    ceTe.DynamicPDF.Rasterizer.MaxImageSize maxImageSize = new ceTe.DynamicPDF.Rasterizer.MaxImageSize(imageWidth, imageHeight);
 
                     if (ro == 0)
                     {
