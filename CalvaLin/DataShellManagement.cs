@@ -717,7 +717,7 @@ namespace CalvaLin
 
             if (this.InitComplete)
             {
-                string tmp;
+                string catalogName;
 
                 // Listen code for Shell DB
                 FileSystemWatcher fsw;
@@ -731,14 +731,14 @@ namespace CalvaLin
                     {
                         this.watcherList.Add(fsw);
 
-                        if (this.configuration.TryGetValue("LocalDBName", out tmp))
+                        if (this.configuration.TryGetValue("LocalDBName", out catalogName))
                         {
                             // Keeps the lowercase base name, e.g. "Catalog.db" becomes "catalog".
                             // CheckForUpdate strips the last extension from changed files the same
                             // way, so "catalog.db", "catalog.db-wal" and "catalog.db-shm" all map
                             // to "catalog".
-                            this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(tmp.ToLower()));
-                            WriteLog("patternFileCheck added " + tmp.ToLower(), LogLevel.Info);
+                            this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(catalogName.ToLower()));
+                            WriteLog("patternFileCheck added " + catalogName.ToLower(), LogLevel.Info);
                         }
 
                         this.CreateWatcher(pathToWatch, out fsw, "*.db-shm");
@@ -759,10 +759,10 @@ namespace CalvaLin
                         {
                             this.watcherList.Add(fsw);
 
-                            if (this.configuration.TryGetValue("LocalCDPName", out tmp))
+                            if (this.configuration.TryGetValue("LocalCDPName", out catalogName))
                             {
-                                this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(tmp.ToLower()));
-                                WriteLog("patternFileCheck added " + tmp.ToLower(), LogLevel.Info);
+                                this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(catalogName.ToLower()));
+                                WriteLog("patternFileCheck added " + catalogName.ToLower(), LogLevel.Info);
                             }
 
                             this.CreateWatcher(pathToWatch, out fsw, "*.db-shm");
@@ -771,10 +771,10 @@ namespace CalvaLin
                             this.watcherList.Add(fsw);
                         }
                     }
-                    else if (this.configuration.TryGetValue("LocalCDPName", out tmp))
+                    else if (this.configuration.TryGetValue("LocalCDPName", out catalogName))
                     {
-                        this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(tmp.ToLower()));
-                        WriteLog("patternFileCheck added " + tmp.ToLower(), LogLevel.Info);
+                        this.patternFileCheck.Add(Path.GetFileNameWithoutExtension(catalogName.ToLower()));
+                        WriteLog("patternFileCheck added " + catalogName.ToLower(), LogLevel.Info);
                     }
                 }
 
@@ -1001,12 +1001,12 @@ namespace CalvaLin
                         // globalSqlC with the query methods.
                         this.CreateNewConnection(ref tmpGlobalSqlC);
 
-                        bool tmp = false;
+                        bool updateInProgress = false;
                         string tmpRequestTable = string.Empty;
-                        this.GetUpdateProgress(tmpGlobalSqlC, out tmp, out tmpRequestTable);
+                        this.GetUpdateProgress(tmpGlobalSqlC, out updateInProgress, out tmpRequestTable);
                         // Skips the rebuild if the control row says one is running. The finally
                         // block still resets that flag to not running.
-                        if (!tmp)
+                        if (!updateInProgress)
                         {
                             WriteLog("Set Update In Progress", LogLevel.Debug);
                             // Must come before the current table is erased, so queries switch to
@@ -1142,23 +1142,23 @@ namespace CalvaLin
                                         // merge.
                                         paramDrvTmp.Value = rUpdate[0].ToString().Substring(0, 3).ToLowerInvariant();
                                         subInsert.Parameters.Add(paramDrvTmp);
-                                        System.Data.SQLite.SQLiteParameter paramNameTmp = subInsert.CreateParameter();
+                                        System.Data.SQLite.SQLiteParameter paramFullPath = subInsert.CreateParameter();
 
                                         // Path.....
-                                        paramNameTmp.Value = this.ComputeHASH(rUpdate[0].ToString().Substring(3).ToLowerInvariant(), Encoding.UTF8);
-                                        subInsert.Parameters.Add(paramNameTmp);
-                                        System.Data.SQLite.SQLiteParameter paramName2Tmp = subInsert.CreateParameter();
-                                        paramName2Tmp.Value = rUpdate[1].ToString().ToLowerInvariant();
-                                        subInsert.Parameters.Add(paramName2Tmp);
+                                        paramFullPath.Value = this.ComputeHASH(rUpdate[0].ToString().Substring(3).ToLowerInvariant(), Encoding.UTF8);
+                                        subInsert.Parameters.Add(paramFullPath);
+                                        System.Data.SQLite.SQLiteParameter paramName = subInsert.CreateParameter();
+                                        paramName.Value = rUpdate[1].ToString().ToLowerInvariant();
+                                        subInsert.Parameters.Add(paramName);
                                         System.Data.SQLite.SQLiteParameter paramExtTmp = subInsert.CreateParameter();
                                         paramExtTmp.Value = rUpdate[2].ToString().ToLowerInvariant();
                                         subInsert.Parameters.Add(paramExtTmp);
                                         System.Data.SQLite.SQLiteParameter paramDtc = subInsert.CreateParameter();
                                         paramDtc.Value = rUpdate[3];
                                         subInsert.Parameters.Add(paramDtc);
-                                        System.Data.SQLite.SQLiteParameter paramBool = subInsert.CreateParameter();
-                                        paramBool.Value = rUpdate[4];
-                                        subInsert.Parameters.Add(paramBool);
+                                        System.Data.SQLite.SQLiteParameter paramSize = subInsert.CreateParameter();
+                                        paramSize.Value = rUpdate[4];
+                                        subInsert.Parameters.Add(paramSize);
 
                                         // Create SQL insertion
                                         subInsert.CommandText = @"insert or replace into filesystemobject (Drive,FullPath,Name,Extension,ModificationDateTime,Size) values(?,?,?,?,?,?);";
@@ -1233,21 +1233,21 @@ namespace CalvaLin
                                         System.Data.SQLite.SQLiteParameter paramDrvTmp = subInsert.CreateParameter();
                                         paramDrvTmp.Value = rUpdate[0].ToString().Substring(0, 3).ToLowerInvariant();
                                         subInsert.Parameters.Add(paramDrvTmp);
-                                        System.Data.SQLite.SQLiteParameter paramNameTmp = subInsert.CreateParameter();
-                                        paramNameTmp.Value = this.ComputeHASH(rUpdate[0].ToString().Substring(3).ToLower(), Encoding.UTF8);
-                                        subInsert.Parameters.Add(paramNameTmp);
-                                        System.Data.SQLite.SQLiteParameter paramName2Tmp = subInsert.CreateParameter();
-                                        paramName2Tmp.Value = rUpdate[1].ToString().ToLowerInvariant();
-                                        subInsert.Parameters.Add(paramName2Tmp);
+                                        System.Data.SQLite.SQLiteParameter paramFullPath = subInsert.CreateParameter();
+                                        paramFullPath.Value = this.ComputeHASH(rUpdate[0].ToString().Substring(3).ToLower(), Encoding.UTF8);
+                                        subInsert.Parameters.Add(paramFullPath);
+                                        System.Data.SQLite.SQLiteParameter paramName = subInsert.CreateParameter();
+                                        paramName.Value = rUpdate[1].ToString().ToLowerInvariant();
+                                        subInsert.Parameters.Add(paramName);
                                         System.Data.SQLite.SQLiteParameter paramExtTmp = subInsert.CreateParameter();
                                         paramExtTmp.Value = rUpdate[2].ToString().ToLowerInvariant();
                                         subInsert.Parameters.Add(paramExtTmp);
                                         System.Data.SQLite.SQLiteParameter paramDtc = subInsert.CreateParameter();
                                         paramDtc.Value = rUpdate[3];
                                         subInsert.Parameters.Add(paramDtc);
-                                        System.Data.SQLite.SQLiteParameter paramBool = subInsert.CreateParameter();
-                                        paramBool.Value = rUpdate[4];
-                                        subInsert.Parameters.Add(paramBool);
+                                        System.Data.SQLite.SQLiteParameter paramSize = subInsert.CreateParameter();
+                                        paramSize.Value = rUpdate[4];
+                                        subInsert.Parameters.Add(paramSize);
 
                                         // Create SQL insertion requete
                                         subInsert.CommandText = @"insert or replace into filesystemobject (Drive,FullPath,Name,Extension,ModificationDateTime,Size) values(?,?,?,?,?,?);";
@@ -1277,12 +1277,12 @@ namespace CalvaLin
         /// Lowercases only the base name and appends the extension with a dot when there is one,
         /// e.g. ("Report", "pdf") becomes "report.pdf".
         /// </summary>
-        private string GetNameWithExt(string val1, string val2)
+        private string GetNameWithExt(string name, string extension)
         {
-            string computedVal = val1.ToLower();
-            if (!string.IsNullOrEmpty(val2))
+            string computedVal = name.ToLower();
+            if (!string.IsNullOrEmpty(extension))
             {
-                computedVal += "." + val2;
+                computedVal += "." + extension;
             }
 
             return computedVal;
